@@ -143,7 +143,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             // Each config gets its own line and is built with no include or exclude lists, so each
             // line covers only config.DatabaseName.
             foreach (BackupOperationConfig c in configs)
-                result.AppendLine(GetScript(c, null, null));
+                result.AppendLine(GetScript(c, (IList<String>)null, null));
 
             return result.ToString();
         }

@@ -84,7 +84,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             {
                 // The differential file and the log option apply only to instant restore; other
                 // configs ignore these options.
-                allArgs.ProcessFirst(CliOption.Diff, arg => { ((InstantRestoreOperationConfig) config).DifferencialFile = arg.Value; });
+                allArgs.ProcessFirst(CliOption.Diff, arg => { ((InstantRestoreOperationConfig) config).AdditionalMediaSets.Add(new MediaSetInfo(BackupType.Differential, arg.Value)); });
             }
 
             // Get log to read instant restore TSM options from
@@ -104,8 +104,8 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             allArgs.ProcessFirst(CliOption.BackupLocation, arg => { config.StorageType = arg.Value.ToStorageDevice(); });
 
             // Assign corresponding config props
-            allArgs.ProcessFirst(CliOption.Server, arg => { config.ServerInstance = arg.Value; });
-            allArgs.ProcessFirst(CliOption.BackupSet, arg => { config.BackupSet = arg.Value; });
+            allArgs.ProcessFirst(CliOption.Server, arg => { config.BackupServer = arg.Value; });
+            allArgs.ProcessFirst(CliOption.BackupSet, arg => { if (config is CommonRestoreOperationConfig) ((CommonRestoreOperationConfig) config).BackupSetIndex = arg.Value.ToInt32(); });
             allArgs.ProcessFirst(CliOption.BackupType, arg => { config.BackupType = arg.Value.ToBackupType(); });
             // ProcessFirst returns false when the option is absent, so the database name falls
             // back to the action argument's own value.
@@ -113,12 +113,12 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             {
                 config.DatabaseName = actionArg.Value;
             }
-            allArgs.ProcessFirst(CliOption.Password, arg => { config.Password = arg.Value; });
-            allArgs.ProcessFirst(CliOption.EncryptedBackupPassword, arg => { config.EncryptedPassword = arg.Value; });
+            allArgs.ProcessFirst(CliOption.Password, arg => { config.EncryptionPrivateKey = arg.Value; });
+            allArgs.ProcessFirst(CliOption.EncryptedBackupPassword, arg => { config.EncryptionPrivateKey = arg.Value.ToEncryptedString(); });
             // Backup and restore encrypted passwords share one field; if both are given, the
             // restore one is applied second and wins.
             allArgs.ProcessFirst(CliOption.EncryptedRestorePassword,
-                                 arg => { config.EncryptedPassword = arg.Value; });
+                                 arg => { config.EncryptionPrivateKey = arg.Value.ToEncryptedString(); });
             allArgs.ProcessFirst(CliOption.EncryptionType, arg => { config.EncryptionType = arg.Value.ToSgEncryptionType(); });
             allArgs.ProcessFirst(CliOption.IncludeLogins, arg => { config.IncludeLogins = arg.Value.ToBoolean(); });
             allArgs.ProcessAll(CliOption.MailTo, arg => config.MailTo.Add(arg.Value));
@@ -126,20 +126,20 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             {
                 allArgs.ProcessFirst(CliOption.Threads,
                                      arg =>
-                                     ((IVirtualDeviceConfig) config).DegreeOfParallelism = arg.Value.ToDegreeOfParallelism());
+                                     ((IVirtualDeviceConfig) config).NumberOfVirtualDevices = arg.Value.ToInt32());
             }
             allArgs
                 .ProcessFirst(CliOption.RecoveryMode, arg => { config.RecoveryMode = arg.Value.ToRecoveryMode(); });
             SetSecurityModelAndCredentials(config, allArgs);
             // The option disables statistics, so its boolean value is inverted: a true value means
             // progress is not recorded.
-            allArgs.ProcessFirst(CliOption.NoStatus, arg => { config.RecordProgressStatistics = !arg.Value.ToBoolean(); });
-            allArgs.ProcessFirst(CliOption.Checksum, arg => { config.PerformChecksum = arg.Value.ToBoolean(); });
+            allArgs.ProcessFirst(CliOption.NoStatus, arg => { config.SendStatus = !arg.Value.ToBoolean(); });
+            allArgs.ProcessFirst(CliOption.Checksum, arg => { config.SqlChecksum = arg.Value.ToBoolean(); });
             allArgs.ProcessFirst(CliOption.ContinueAfterError,
-                                 arg => { config.ContinueAfterError = arg.Value.ToBoolean(); });
+                                 arg => { config.SqlContinueAfterError = arg.Value.ToBoolean(); });
             allArgs.ProcessFirst(CliOption.ReadWriteFileGroups,
-                                 arg => { config.ReadWriteFileGroups = arg.Value.ToBoolean(); });
-            allArgs.ProcessFirst(CliOption.InstanceName, arg => { config.InstanceName = arg.Value; });
+                                 arg => { config.SqlReadWriteFilegroups = arg.Value.ToBoolean(); });
+            allArgs.ProcessFirst(CliOption.InstanceName, arg => { config.SqlServerInstanceName = arg.Value; });
             SetTsmOptions(config.StorageConfigOptions, allArgs);
             // Always selects TSM as the provider, even when the file name is not the TSM marker;
             // StorageType below still picks tape or disk.
@@ -184,17 +184,17 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             }
 
             allArgs
-                .ProcessFirst(CliOption.UndoFile, arg => { config.RollbackFile = arg.Value; });
+                .ProcessFirst(CliOption.UndoFile, arg => { config.UndoFilename = arg.Value; });
             SetWindowsAuthOptions(config, allArgs);
             // Instant
-            allArgs.ProcessFirst(CliOption.Policy, arg => { config.Policy = arg.Value; });
+            allArgs.ProcessFirst(CliOption.Policy, arg => { config.PolicyGuid = new Guid(arg.Value); });
             allArgs.ProcessFirst(CliOption.VDB, arg => { config.VDBFile = arg.Value; });
-            // Instant restore keeps its own PerformChecksum, and the NoChecksum option can only
-            // turn it off.
+            // Instant restore keeps its own NoChecksum flag, and the NoChecksum option can only
+            // set it.
             if (config is InstantRestoreOperationConfig)
             {
                 allArgs.ProcessFirst(CliOption.NoChecksum,
-                                     arg => { ((InstantRestoreOperationConfig) config).PerformChecksum = false; });
+                                     arg => { ((InstantRestoreOperationConfig) config).NoChecksum = true; });
             }
         }
 
@@ -210,9 +210,9 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             // The shared options come first, because the TruncateOnly check below reads
             // BackupFilename after the shared step has set it.
             PopulateConfig((OperationConfig) config, actionArg, allArgs);
-            allArgs.ProcessFirst(CliOption.BackupDescription, arg => { config.BackupDescription = arg.Value; });
-            allArgs.ProcessFirst(CliOption.BackupName, arg => { config.BackupName = arg.Value; });
-            allArgs.ProcessFirst(CliOption.NoTruncate, arg => { config.NoTruncate = arg.Value.ToBoolean(); });
+            allArgs.ProcessFirst(CliOption.BackupDescription, arg => { config.BackupSetDescription = arg.Value; });
+            allArgs.ProcessFirst(CliOption.BackupName, arg => { config.BackupSetName = arg.Value; });
+            allArgs.ProcessFirst(CliOption.NoTruncate, arg => { config.BackupLogNoTruncate = arg.Value.ToBoolean(); });
             // Like the TSM marker, a file name matching TruncateOnly is treated as a flag and
             // cleared instead of being used as a path.
             if (ArgumentHelper.AnyMatch(config.BackupFilename, CliOption.TruncateOnly))
@@ -228,10 +228,10 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             allArgs.ProcessFirst(CliOption.DeleteMirror, arg => { config.DeleteMirrorBackupsOlderThan = arg.Value; });
             allArgs.ProcessFirst(CliOption.FailOnMirrorError,
                                  arg => { config.FailOnMirrorError = arg.Value.ToBoolean(); });
-            allArgs.ProcessFirst(CliOption.Overwrite, arg => { config.Overwrite = arg.Value.ToBoolean(); });
-            allArgs.ProcessFirst(CliOption.Init, arg => { config.Init = arg.Value.ToBoolean(); });
-            allArgs.ProcessFirst(CliOption.Verify, arg => { config.Verify = arg.Value.ToBoolean(); });
-            allArgs.ProcessAll(CliOption.MirrorFile, arg => config.MirrorFiles.Add(arg.Value));
+            allArgs.ProcessFirst(CliOption.Overwrite, arg => { config.InitBackupArchive = arg.Value.ToBoolean(); });
+            allArgs.ProcessFirst(CliOption.Init, arg => { config.InitBackupArchive = arg.Value.ToBoolean(); });
+            allArgs.ProcessFirst(CliOption.Verify, arg => { config.VerifyBackup = arg.Value.ToBoolean(); });
+            allArgs.ProcessAll(CliOption.MirrorFile, arg => config.MirrorBackupFiles.Add(arg.Value));
             allArgs.ProcessFirst(CliOption.NoSkip, arg => { config.NoSkip = arg.Value.ToBoolean(); });
             allArgs.ProcessFirst(CliOption.MaxTransferSize, arg => { config.MaxTransferSize = arg.Value.ToInt32(); });
             allArgs.ProcessFirst(CliOption.NumBuffers, arg => { config.NumberOfBuffers = arg.Value.ToInt32(); });
@@ -239,9 +239,9 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                                  arg => { config.TransferBlockSize = arg.Value.ToInt32(); });
             allArgs.ProcessFirst(CliOption.CompressionLevel,
                                  arg => { config.CompressionLevel = arg.Value.ToCompressionLevel(); });
-            allArgs.ProcessFirst(CliOption.CopyOnly, arg => { config.CopyOnly = arg.Value.ToBoolean(); });
+            allArgs.ProcessFirst(CliOption.CopyOnly, arg => { config.SqlCopyOnlyBackup = arg.Value.ToBoolean(); });
             allArgs.ProcessFirst(CliOption.NoWrite, arg => { config.NoWrite = arg.Value.ToBoolean(); });
-            allArgs.ProcessFirst(CliOption.RetryWrites, arg => { config.RetryWrites = arg.Value.ToBoolean(); });
+            allArgs.ProcessFirst(CliOption.RetryWrites, arg => { config.IoRetrySettings = arg.ToIoErrorRetrySettings(); });
         }
 
         // Need this method so that we have knowledge of the action on the InstantRestoreAction argument
@@ -296,20 +296,20 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                 .ProcessFirst(CliOption.Age, arg =>
                 {
                     DateTime time;
-                    // An unparsable time is ignored silently, leaving RestoreToTime unchanged
+                    // An unparsable time is ignored silently, leaving RestoreStopAt unchanged
                     // rather than raising an error.
                     if (ParseDateTimeArg(arg, out time))
                     {
-                        config.RestoreToTime = time;
+                        config.RestoreStopAt = time;
                     }
                 });
             allArgs.ProcessFirst(CliOption.DisconnectUsers,
-                                 arg => { ((RestoreOperationConfig) config).CloseExistingDatabaseConnections = arg.Value.ToBoolean(); });
+                                 arg => { ((RestoreOperationConfig) config).DisconnectBeforeRestore = arg.Value.ToBoolean(); });
             allArgs.ProcessFirst(CliOption.LoadDelay,
-                                 arg => { ((RestoreOperationConfig) config).BackupLoadDelay = arg.Value.ToInt32(); });
+                                 arg => { ((RestoreOperationConfig) config).LoadDelay = arg.Value.ToInt32(); });
             allArgs.ProcessFirst(CliOption.Replace,
-                                 arg => { config.DatabaseCreationOption = arg.Value.ToDatabaseCreationOption(); });
-            // StopAt is applied after Age and writes the same RestoreToTime, so when both are
+                                 arg => { config.RestoreReplace = arg.Value.ToBoolean(); });
+            // StopAt is applied after Age and writes the same RestoreStopAt, so when both are
             // given StopAt wins.
             allArgs
                 .ProcessFirst(CliOption.StopAt, arg =>
@@ -317,26 +317,26 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                     DateTime time;
                     if (ParseDateTimeArg(arg, out time))
                     {
-                        config.RestoreToTime = time;
+                        config.RestoreStopAt = time;
                     }
                 });
             allArgs.ProcessFirst(CliOption.StopAtMark,
-                                 arg => { ((RestoreOperationConfig) config).RestoreToMark = arg.Value; });
+                                 arg => { ((RestoreOperationConfig) config).RestoreStopAtMark = arg.Value; });
             allArgs.ProcessFirst(CliOption.StopBeforeMark,
-                                 arg => { ((RestoreOperationConfig) config).RestoreBeforeMark = arg.Value; });
+                                 arg => { ((RestoreOperationConfig) config).RestoreStopBeforeMark = arg.Value; });
             allArgs.ProcessFirst(CliOption.After, arg =>
             {
                 DateTime time;
                 if (ParseDateTimeArg(arg, out time))
                 {
-                    ((RestoreOperationConfig) config).RestoreMarkDateTime = time;
+                    ((RestoreOperationConfig) config).RestoreStopMarkAfterDate = time;
                 }
             });
             allArgs.ProcessFirst(CliOption.KeepReplication,
                                  arg => { config.KeepReplication = arg.Value.ToBoolean(); });
             allArgs.ProcessFirst(CliOption.IncludeSubdirs,
                                  arg => { config.MoveLocationsIncludeSubDirectories = arg.Value.ToBoolean(); });
-            allArgs.ProcessFirst(CliOption.RetryReads, arg => { config.RetryReads = arg.Value.ToBoolean(); });
+            allArgs.ProcessFirst(CliOption.RetryReads, arg => { config.IoRetrySettings = arg.ToIoErrorRetrySettings(); });
             if (config is InstantRestoreOperationConfig)
             {
                 allArgs.ProcessFirst(CliOption.Wait,
