@@ -1,9 +1,6 @@
 using System.IO;
-using Melretro.SQLsafe.Shared.Service.Backup.IO;
-using Melretro.SQLsafe.Shared.Crypto;
 using System.Collections;
 using Melretro.SQLsafe.Shared.Tape;
-using Melretro.SQLsafe.Shared.Native;
 using Melretro.SQLsafe.Shared;
 
 namespace Melretro.SQLsafe.Shared.Tape.TSM
