@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Data.SqlClient;
 
 namespace Melretro.SQLsafe.Shared
 {
@@ -11,6 +13,140 @@ namespace Melretro.SQLsafe.Shared
         /// The name of a SQL Server's default instance.
         /// </summary>
         public const string DefaultInstanceName = "MSSQLSERVER";
+
+        #region Connections
+
+        /// <summary>
+        /// Opens a connection to the server and database of a connection info.
+        /// </summary>
+        public static SqlConnection OpenConnection(SqlServerConnectionInfo info)
+        {
+            SqlConnection connection = new SqlConnection(BuildConnectionString(info));
+            connection.Open();
+            return connection;
+        }
+
+        /// <summary>
+        /// Gets the connection string of a connection info: its server and database, and an
+        /// integrated or SQL login.
+        /// </summary>
+        public static string BuildConnectionString(SqlServerConnectionInfo info)
+        {
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
+            builder.DataSource = info.InstanceName;
+            builder.InitialCatalog = info.DatabaseName ?? string.Empty;
+            builder.ApplicationName = "SQLsafe";
+            SqlServerAuthToken token = info.GetAuthToken();
+            if (token.SecurityModel == SecurityModel.User)
+            {
+                builder.UserID = token.Username ?? string.Empty;
+                builder.Password = token.Password ?? string.Empty;
+            }
+            else
+            {
+                builder.IntegratedSecurity = true;
+            }
+            return builder.ConnectionString;
+        }
+
+        /// <summary>
+        /// Gets whether an error is a refused login.
+        /// </summary>
+        public static bool IsAuthException(SqlException exception)
+        {
+            return exception.Number == 18456 || exception.Number == 18452;
+        }
+
+        #endregion
+
+        #region Commands
+
+        /// <summary>
+        /// Creates a parameter; an enum value is sent as its number, null as NULL.
+        /// </summary>
+        public static SqlParameter NewParameter(string name, SqlDbType type, object value)
+        {
+            SqlParameter parameter = new SqlParameter(name, type);
+            parameter.Value = value == null ? DBNull.Value : value is Enum ? Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())) : value;
+            return parameter;
+        }
+
+        public static SqlParameter NewParameter(string name, SqlDbType type, int size, object value)
+        {
+            SqlParameter parameter = NewParameter(name, type, value);
+            parameter.Size = size;
+            return parameter;
+        }
+
+        private static SqlCommand StoredProcedure(SqlConnection connection, SqlTransaction transaction, string procName, SqlParameter[] parameters)
+        {
+            SqlCommand command = new SqlCommand(procName, connection, transaction);
+            command.CommandType = CommandType.StoredProcedure;
+            command.Parameters.AddRange(parameters);
+            return command;
+        }
+
+        public static DataTable ExecuteStoredProcedureQuery(SqlConnection connection, string procName, params SqlParameter[] parameters)
+        {
+            return ExecuteStoredProcedureQuery(connection, null, procName, parameters);
+        }
+
+        /// <summary>
+        /// Runs a procedure and gets its first result set, or null where it gives none.
+        /// </summary>
+        public static DataTable ExecuteStoredProcedureQuery(SqlConnection connection, SqlTransaction transaction, string procName, params SqlParameter[] parameters)
+        {
+            using (SqlCommand command = StoredProcedure(connection, transaction, procName, parameters))
+            using (SqlDataReader reader = command.ExecuteReader())
+            {
+                if (reader.FieldCount == 0)
+                    return null;
+                DataTable table = new DataTable(procName);
+                for (int i = 0; i < reader.FieldCount; i++)
+                    table.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
+                object[] values = new object[reader.FieldCount];
+                while (reader.Read())
+                {
+                    reader.GetValues(values);
+                    table.Rows.Add(values);
+                }
+                return table;
+            }
+        }
+
+        /// <summary>
+        /// Runs a procedure and gets a reader over its results; the caller closes it.
+        /// </summary>
+        public static SqlDataReader ExecuteStoredProcedureQueryR(SqlConnection connection, SqlTransaction transaction, string procName, params SqlParameter[] parameters)
+        {
+            return StoredProcedure(connection, transaction, procName, parameters).ExecuteReader();
+        }
+
+        public static void ExecuteNonQueryStoredProc(SqlConnection connection, SqlTransaction transaction, int timeout, string procName, params SqlParameter[] parameters)
+        {
+            using (SqlCommand command = StoredProcedure(connection, transaction, procName, parameters))
+            {
+                command.CommandTimeout = timeout;
+                command.ExecuteNonQuery();
+            }
+        }
+
+        public static object ExecuteScalar(SqlConnection connection, string tsql, SqlParameter[] parameters)
+        {
+            using (SqlCommand command = new SqlCommand(tsql, connection))
+            {
+                command.Parameters.AddRange(parameters);
+                return command.ExecuteScalar();
+            }
+        }
+
+        public static void ExecuteNonQuery(SqlConnection connection, string tsql)
+        {
+            using (SqlCommand command = new SqlCommand(tsql, connection))
+                command.ExecuteNonQuery();
+        }
+
+        #endregion
 
         #region Names
 
