@@ -97,20 +97,30 @@ namespace Melretro.SQLsafe.Shared
         public static DataTable ExecuteStoredProcedureQuery(SqlConnection connection, SqlTransaction transaction, string procName, params SqlParameter[] parameters)
         {
             using (SqlCommand command = StoredProcedure(connection, transaction, procName, parameters))
-            using (SqlDataReader reader = command.ExecuteReader())
             {
-                if (reader.FieldCount == 0)
-                    return null;
-                DataTable table = new DataTable(procName);
-                for (int i = 0; i < reader.FieldCount; i++)
-                    table.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
-                object[] values = new object[reader.FieldCount];
-                while (reader.Read())
+                try
                 {
-                    reader.GetValues(values);
-                    table.Rows.Add(values);
+                    using (SqlDataReader reader = command.ExecuteReader())
+                    {
+                        if (reader.FieldCount == 0)
+                            return null;
+                        DataTable table = new DataTable(procName);
+                        for (int i = 0; i < reader.FieldCount; i++)
+                            table.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
+                        object[] values = new object[reader.FieldCount];
+                        while (reader.Read())
+                        {
+                            reader.GetValues(values);
+                            table.Rows.Add(values);
+                        }
+                        return table;
+                    }
                 }
-                return table;
+                finally
+                {
+                    // Frees the parameters, which callers may hand to the next command.
+                    command.Parameters.Clear();
+                }
             }
         }
 
@@ -128,6 +138,7 @@ namespace Melretro.SQLsafe.Shared
             {
                 command.CommandTimeout = timeout;
                 command.ExecuteNonQuery();
+                command.Parameters.Clear();
             }
         }
 

@@ -135,6 +135,7 @@ namespace SqlServerStandIn
         public Database()
         {
             RegisterRepository();
+            RegisterMsdb();
         }
 
         /// <summary>

@@ -226,8 +226,9 @@ namespace SqlServerStandIn
                 {
                     return request();
                 }
-                catch (SqlError error)
+                catch (Exception failure)
                 {
+                    SqlError error = failure as SqlError ?? new SqlError(50000, 16, failure.Message);
                     Console.WriteLine("  error {0}: {1}", error.Number, error.Message);
                     TokenWriter w = new TokenWriter();
                     w.Error(error.Number, error.Class, error.Message);
@@ -415,7 +416,7 @@ namespace SqlServerStandIn
                     bytes = t.MaxLength == 0xFFFF ? Plp() : VarBytes(UShort(), 0xFFFF);
                     break;
                 default:
-                    bytes = VarBytes(Byte(), -1);
+                    bytes = VarBytes(Byte(), 0);
                     break;
             }
             if (bytes == null)

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Melretro.InternalObjects.Shared;
 using System.Data;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service;
 using System.Data.SqlClient;
 using System.IO;
-using Melretro.SQLreadiness.Shared.SafeModeObjects;
-using Melretro.SQLreadiness.Shared.SafeModeObjects.V1_73;
 
 
 namespace Melretro.SQLsafe.Shared.Application.Policy

@@ -12,6 +12,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
     /// It looks for a delegate that will do the client specific work, 
     /// client code MUST set the delegate prior to the first call to IsSystemDatabase (see Client program entry method)
     /// </remarks>
+    [Serializable]
     public class PolicyDatabaseInfo
     {
         #region Private vars

@@ -6,6 +6,7 @@ using Melretro.SQLsafe.Shared.Service.Backup;
 
 namespace Melretro.SQLsafe.Shared.Application.Policy
 {
+    [Serializable]
     public class PolicyInstanceInfo
     {
         #region Private members

@@ -140,6 +140,21 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             metaValue.Delete();
         }
 
+        /// <summary>
+        /// Checks the job, its step and its schedule in turn; the first part that does not exist as
+        /// saved gives the result.
+        /// </summary>
+        protected override PolicyJobExistenceType CheckExistenceData(System.Data.SqlClient.SqlConnection connection)
+        {
+            foreach (PolicyJobPart part in EnumerateParts(new PolicyJobInfo[] { this }))
+            {
+                PolicyJobExistenceType existence = part.CheckExistence();
+                if (existence != PolicyJobExistenceType.Exists)
+                    return existence;
+            }
+            return PolicyJobExistenceType.Exists;
+        }
+
         public override SqlServerConnectionInfo ConnectionInfo
         {
             get { return connectionInfoValue; }
