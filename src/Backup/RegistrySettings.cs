@@ -10,7 +10,7 @@ namespace Melretro.SQLsafe.Shared.Backup
     {
         private const string ProductKey = @"SOFTWARE\Melretro\SQLsafe";
 
-        private static int GetInt32(string key, string name, int defaultValue)
+        internal static int GetInt32(string key, string name, int defaultValue)
         {
             using (RegistryKey settings = Registry.LocalMachine.OpenSubKey(ProductKey + @"\" + key))
                 return settings == null ? defaultValue : Convert.ToInt32(settings.GetValue(name, defaultValue));

@@ -8,19 +8,19 @@ using Xunit;
 namespace Melretro.SQLsafe.Shared.Tests
 {
     /// <summary>
-    /// Starts the SQL Server stand-in on a free port for the tests of its collection, and keeps what it prints.
+    /// A stand-in program from stubs/, started on a free port; keeps what it prints.
     /// </summary>
-    public sealed class SqlServerFixture : IDisposable
+    public sealed class StandIn : IDisposable
     {
         private readonly Process process;
         private readonly List<string> output = new List<string>();
 
-        public SqlServerFixture()
+        public StandIn(string program, string arguments)
         {
-            string exe = Path.Combine(Path.GetDirectoryName(typeof(SqlServerFixture).Assembly.Location), "SqlServer.exe");
-            process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" 0") { UseShellExecute = false, RedirectStandardOutput = true });
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location), program);
+            process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true });
             string first = process.StandardOutput.ReadLine();
-            Server = "127.0.0.1," + first.Substring(first.LastIndexOf(':') + 1);
+            Port = int.Parse(first.Substring(first.LastIndexOf(':') + 1));
             Thread reader = new Thread(() =>
             {
                 string line;
@@ -32,15 +32,7 @@ namespace Melretro.SQLsafe.Shared.Tests
             reader.Start();
         }
 
-        /// <summary>
-        /// The server name to connect to: 127.0.0.1,PORT.
-        /// </summary>
-        public string Server { get; private set; }
-
-        public SqlServerConnectionInfo Connection(string database)
-        {
-            return new SqlServerConnectionInfo(Server, database, SecurityModel.User, "sa", "pw");
-        }
+        public int Port { get; private set; }
 
         /// <summary>
         /// Gets the lines the stand-in has printed so far.
@@ -56,6 +48,34 @@ namespace Melretro.SQLsafe.Shared.Tests
         {
             process.Kill();
             process.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Starts the SQL Server stand-in for the tests of its collection.
+    /// </summary>
+    public sealed class SqlServerFixture : IDisposable
+    {
+        private readonly StandIn standIn = new StandIn("SqlServer.exe", "0");
+
+        /// <summary>
+        /// The server name to connect to: 127.0.0.1,PORT.
+        /// </summary>
+        public string Server { get { return "127.0.0.1," + standIn.Port; } }
+
+        public SqlServerConnectionInfo Connection(string database)
+        {
+            return new SqlServerConnectionInfo(Server, database, SecurityModel.User, "sa", "pw");
+        }
+
+        public string Output()
+        {
+            return standIn.Output();
+        }
+
+        public void Dispose()
+        {
+            standIn.Dispose();
         }
     }
 

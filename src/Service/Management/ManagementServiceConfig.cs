@@ -68,7 +68,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management
         {
             // Copies base-class settings first; the field assignments below then fill in the
             // management-specific values.
-            CopyTo(this);
+            original.CopyTo(this);
             serverInstance = original.serverInstance;
             databaseName = original.databaseName;
             securityModel = original.securityModel;
