@@ -10,6 +10,7 @@ namespace Melretro.SQLsafe.Shared.Service
     {
         private string statusCacheDir;
         private bool prevalenceFlushAfterCommand;
+        private int progressStatusInterval = 10;
 
         /// <summary>
         /// The folder where statuses wait until they are delivered.
@@ -30,12 +31,22 @@ namespace Melretro.SQLsafe.Shared.Service
         }
 
         /// <summary>
+        /// The seconds between progress statuses.
+        /// </summary>
+        public int ProgressStatusInterval
+        {
+            get { return progressStatusInterval; }
+            set { progressStatusInterval = value; }
+        }
+
+        /// <summary>
         /// Copies these settings onto another config.
         /// </summary>
         protected void CopyTo(ServiceConfig target)
         {
             target.statusCacheDir = statusCacheDir;
             target.prevalenceFlushAfterCommand = prevalenceFlushAfterCommand;
+            target.progressStatusInterval = progressStatusInterval;
         }
     }
 
@@ -48,8 +59,6 @@ namespace Melretro.SQLsafe.Shared.Service
 
         private ServicePorts()
         {
-            BackupServerTcpPort = Shared.Backup.RegistrySettings.GetInt32("Ports", "BackupServerTcpPort", 5155);
-            ManagementServerTcpPort = Shared.Backup.RegistrySettings.GetInt32("Ports", "ManagementServerTcpPort", 5157);
         }
 
         public static ServicePorts Instance { get { return instance; } }
@@ -57,12 +66,18 @@ namespace Melretro.SQLsafe.Shared.Service
         /// <summary>
         /// The backup agent's trusted port; the next port is its non-trusted one.
         /// </summary>
-        public int BackupServerTcpPort { get; private set; }
+        public int BackupServerTcpPort
+        {
+            get { return Shared.Backup.RegistrySettings.GetInt32("Ports", "BackupServerTcpPort", 5155); }
+        }
 
         /// <summary>
         /// The management service's trusted port; the next port is its non-trusted one.
         /// </summary>
-        public int ManagementServerTcpPort { get; private set; }
+        public int ManagementServerTcpPort
+        {
+            get { return Shared.Backup.RegistrySettings.GetInt32("Ports", "ManagementServerTcpPort", 5157); }
+        }
     }
 
     /// <summary>

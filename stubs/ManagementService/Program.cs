@@ -2,7 +2,8 @@
 // remoting on 127.0.0.1 at the port given on its command line, under the URIs the library asks
 // for. The manager gives this program's version, a config naming the repository given on the
 // command line, and measurements of this machine; the status receiver and the licence manager
-// take nothing (the licence manager accepts no licence). It prints each call it is asked.
+// take nothing (the licence manager accepts no licence). It also plays the backup agent's object,
+// which takes operation batches and runs none of them. It prints each call it is asked.
 using System;
 using System.Collections;
 using System.Runtime.Remoting;
@@ -10,7 +11,9 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Serialization.Formatters;
 using System.Threading;
+using System.Collections.Generic;
 using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Management;
 using Melretro.SQLsafe.Shared.Service.Management.Licensing;
 using Melretro.SQLsafe.Shared.Service.Management.Status;
@@ -31,6 +34,7 @@ namespace ManagementServiceStandIn
             RemotingServices.Marshal(new ManagementServiceManager(config), "Melretro.SQLsafe.Shared.Service.Management.ManagementServiceManager");
             RemotingServices.Marshal(new StatusReceiver(), typeof(IStatusReceiver).FullName);
             RemotingServices.Marshal(new LicenseManager(), "LicenseManager");
+            RemotingServices.Marshal(new BackupAgent(), typeof(IBackupRemotable).FullName);
 
             Console.WriteLine("listening on {0}", channel.GetChannelUri());
             Thread.Sleep(Timeout.Infinite);
@@ -82,5 +86,15 @@ namespace ManagementServiceStandIn
 
     internal sealed class LicenseManager : Served, ILicenseManager
     {
+    }
+
+    internal sealed class BackupAgent : Served, IBackupRemotable
+    {
+        public void SubmitOperationBatch(List<OperationConfig> batch)
+        {
+            foreach (OperationConfig config in batch)
+                Console.WriteLine("SubmitOperationBatch {0} {1} database {2} on {3} to {4}", config.OperationType, config.BackupType,
+                                  config.DatabaseName, config.CompleteServerInstanceName, config.BackupFilename);
+        }
     }
 }

@@ -136,6 +136,7 @@ namespace SqlServerStandIn
         {
             RegisterRepository();
             RegisterMsdb();
+            RegisterStatus();
         }
 
         /// <summary>

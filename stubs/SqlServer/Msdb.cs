@@ -81,10 +81,13 @@ namespace SqlServerStandIn
             return row;
         }
 
+        /// <summary>
+        /// Sets a row's fields to the call's parameters, keys left as they are.
+        /// </summary>
         private static void Update(Row row, Call call)
         {
             foreach (Parameter p in call.Parameters)
-                if (!p.Name.Equals("@job_id", StringComparison.OrdinalIgnoreCase))
+                if (!p.Name.Equals("@job_id", StringComparison.OrdinalIgnoreCase) && !p.Name.Equals("@action_guid", StringComparison.OrdinalIgnoreCase))
                     row[p.Name.TrimStart('@')] = p.Value;
         }
     }
