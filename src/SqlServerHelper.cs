@@ -157,6 +157,16 @@ namespace Melretro.SQLsafe.Shared
                 command.ExecuteNonQuery();
         }
 
+        /// <summary>
+        /// Gets whether an extended stored procedure of this name is registered in the server's master database.
+        /// </summary>
+        public static bool ExtendedStoredProcedureExists(SqlServerConnectionInfo info, string name)
+        {
+            using (SqlConnection connection = OpenConnection(info))
+                return Convert.ToInt32(ExecuteScalar(connection, "SELECT COUNT(*) FROM master.dbo.sysobjects WHERE xtype = N'X' AND name = @name",
+                    new SqlParameter[] { NewParameter("@name", SqlDbType.NVarChar, 128, name) })) > 0;
+        }
+
         #endregion
 
         #region Names

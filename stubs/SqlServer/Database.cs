@@ -137,6 +137,7 @@ namespace SqlServerStandIn
             RegisterRepository();
             RegisterMsdb();
             RegisterStatus();
+            RegisterMaster();
         }
 
         /// <summary>

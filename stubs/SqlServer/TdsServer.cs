@@ -195,6 +195,15 @@ namespace SqlServerStandIn
             Func<int, string> field = at => Encoding.Unicode.GetString(login, BitConverter.ToUInt16(login, at), 2 * BitConverter.ToUInt16(login, at + 2));
             string user = field(40);
             string database = field(68);
+            // A SQL login without a password is refused, as SQL Server refuses a wrong one.
+            if (user.Length > 0 && BitConverter.ToUInt16(login, 46) == 0)
+            {
+                Console.WriteLine("login {0} refused", user);
+                TokenWriter refused = new TokenWriter();
+                refused.Error(18456, 14, string.Format("Login failed for user '{0}'.", user));
+                refused.Done(0xFD, 0x02, 0);
+                return refused.ToArray();
+            }
             if (database.Length > 0)
                 databaseName = database;
             Console.WriteLine("login {0} database {1}", user, databaseName);

@@ -6,8 +6,6 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using Melretro.SQLsafe.Shared.Service.Backup;
-using Melretro.SQLsafe.Shared.Service.Logging;
-using Melretro.SQLsafe.Shared.Service.SystemHealth;
 using Microsoft.Win32;
 using System.Data.SqlClient;
 

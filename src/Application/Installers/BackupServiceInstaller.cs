@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.ServiceProcess;
 using System.IO;
-using Melretro.SQLsafe.Shared.Enums;
 using IO = System.IO;
 using System.Collections.Generic;
 
