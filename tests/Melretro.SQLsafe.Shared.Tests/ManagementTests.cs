@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Melretro.SQLsafe.Shared.Tests
 {
+    [Collection("SqlServer")]
     public class ManagementServiceTests
     {
         [Fact]
