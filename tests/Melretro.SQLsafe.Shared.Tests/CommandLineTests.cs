@@ -228,6 +228,23 @@ namespace Melretro.SQLsafe.Shared.Tests
         }
 
         [Fact]
+        public void LogShippingAndRestorePolicyRestoresKeepWhatTheirActionsAccept()
+        {
+            RestoreOperationConfig restore = new RestoreOperationConfig { DatabaseName = "db", BackupFilename = "/ls", IsLogShippingOperation = true, RestoreReplace = true, LoadDelay = 5, DisconnectBeforeRestore = true };
+            string script = new CliScriptGenerator().GetScript(restore);
+            Assert.Equal("SQLsafeCmd.exe LogShipRestore -DisconnectUsers -LoadDelay 5 -BackupLocation /ls -DatabaseName db", script.Trim());
+            Assert.IsType<RestoreOperationConfig>(RoundTrip(script));
+            restore.IsLogShippingOperation = false;
+            restore.IsRestorePolicyOperation = true;
+            script = new CliScriptGenerator().GetScript(restore);
+            Assert.StartsWith("SQLsafeCmd.exe RestoreLast -DisconnectUsers -LoadDelay 5 -Replace -BackupLocation /ls", script);
+            RestoreOperationConfig parsed = (RestoreOperationConfig)RoundTrip(script);
+            Assert.True(parsed.RestoreReplace && parsed.DisconnectBeforeRestore);
+            Assert.Equal(5, parsed.LoadDelay);
+            Assert.IsType<BackupOperationConfig>(RoundTrip("x LogShipBackup -DatabaseName db"));
+        }
+
+        [Fact]
         public void InstantRestoreCarriesItsMediaSets()
         {
             InstantRestoreOperationConfig config = new InstantRestoreOperationConfig { DatabaseName = "db", BackupFilename = "full.safe", NoChecksum = true };

@@ -49,7 +49,7 @@ namespace Melretro.SQLsafe.Shared.Tests
 
     public class PolicyScheduleTests
     {
-        static PolicyOperationSchedule Weekly()
+        internal static PolicyOperationSchedule Weekly()
         {
             PolicyOperationSchedule schedule = new PolicyOperationSchedule();
             schedule.Occurrence.OccurrenceType = SqlJobScheduleOccurrenceType.Weekly;
@@ -267,7 +267,7 @@ namespace Melretro.SQLsafe.Shared.Tests
             job.Meta.Description = "nightly";
             job.Step.StepName = Operation().GetJobStepName(DatabaseBackupMode.All);
             job.Step.Command = new CliScriptGenerator().GetScript(new BackupOperationConfig { DatabaseName = "db", BackupFilename = "f.safe" });
-            PolicyScheduleTestsAccess.Weekly().UpdateJobScheduleInfo(job.Schedule);
+            PolicyScheduleTests.Weekly().UpdateJobScheduleInfo(job.Schedule);
             Assert.Equal(PolicyJobExistenceType.NotExists, job.Meta.CheckExistence());
 
             job.Save();
@@ -305,14 +305,6 @@ namespace Melretro.SQLsafe.Shared.Tests
             job.Meta.Delete();
             Assert.Equal(PolicyJobExistenceType.NotExists, job.Meta.CheckExistence());
             Assert.Contains("rpc msdb.dbo.sp_add_jobschedule", server.Output());
-        }
-    }
-
-    static class PolicyScheduleTestsAccess
-    {
-        public static PolicyOperationSchedule Weekly()
-        {
-            return (PolicyOperationSchedule)typeof(PolicyScheduleTests).GetMethod("Weekly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
         }
     }
 }
