@@ -56,7 +56,7 @@ namespace Melretro.SQLsafe.Shared
             // The name is given to every thread the worker spawns. Each run after the loop exits
             // starts a new thread with this name.
             mName           = name;
-            // Stored but not read by any shown member.
+            // The time the worker waits after each run of the action.
             mReportingInterval  = seperation;
             mAction         = action;
         }
@@ -115,6 +115,9 @@ namespace Melretro.SQLsafe.Shared
                                     // The action runs outside any lock, so new requests can be
                                     // posted while it executes.
                                     mAction(mRequest.Data);
+                                    // A request posted during the wait is run after it by this
+                                    // same thread.
+                                    Thread.Sleep(mReportingInterval);
                                 }
                                 else
                                     lastRequest = 0;

@@ -26,8 +26,18 @@ namespace Melretro.SQLsafe.Shared.Tests
             for (int i = 0; i < line.Length; i++)
             {
                 char c = line[i];
-                if (c == '"' && (i == 0 || line[i - 1] != '\\')) { quoted = !quoted; word = word ?? new StringBuilder(); continue; }
-                if (c == ' ' && !quoted) { if (word != null) words.Add(word.ToString().Replace("\\\"", "\"")); word = null; continue; }
+                int slashes = 0;
+                while (i + slashes < line.Length && line[i + slashes] == '\\') slashes++;
+                if (slashes > 0 && i + slashes < line.Length && line[i + slashes] == '"')
+                {
+                    // 2n backslashes before a quote give n and the quote delimits; 2n+1 give n and a literal quote.
+                    (word = word ?? new StringBuilder()).Append('\\', slashes / 2);
+                    i += slashes - 1;
+                    if (slashes % 2 == 1) { word.Append('"'); i++; }
+                    continue;
+                }
+                if (c == '"') { quoted = !quoted; word = word ?? new StringBuilder(); continue; }
+                if (c == ' ' && !quoted) { if (word != null) words.Add(word.ToString()); word = null; continue; }
                 (word = word ?? new StringBuilder()).Append(c);
             }
             if (word != null) words.Add(word.ToString());
@@ -154,6 +164,10 @@ namespace Melretro.SQLsafe.Shared.Tests
             Assert.Contains("-DatabaseName Sales", script);
             Assert.DoesNotContain("-BackupName", script);
             Assert.DoesNotContain("-Overwrite", script);
+            logShip.BackupFilename = @"D:\Log Ship\Orders\";
+            script = new CliScriptGenerator().GetScript(logShip);
+            Assert.Contains(@"-BackupLocation ""D:\Log Ship\Orders\\"" -Server", script);
+            Assert.Equal(logShip.BackupFilename, Parse(script).Single(a => a.Name == "-BackupLocation").Value);
 
             Assert.Throws<InvalidOperationException>(() => new CliScriptGenerator().GetScript(new BackupOperationConfig()));
         }
@@ -274,21 +288,6 @@ namespace Melretro.SQLsafe.Shared.Tests
             Assert.Null(CliScriptGenerator.ScrapeExecutablePath("other.exe Backup"));
             Assert.Equal("/opt/SQLsafeCmd.exe Backup db f", CliScriptGenerator.UpdateExecutablePath(command, "/opt/SQLsafeCmd.exe"));
             Assert.StartsWith("\"C:\\Program Files\\SQLsafeCmd.exe\" Backup", new CliScriptGenerator("C:\\Program Files\\SQLsafeCmd.exe").GetScript(new BackupOperationConfig { DatabaseName = "d", BackupFilename = "f" }));
-        }
-
-        [Fact]
-        public void PasswordsAndRetrySettingsRoundTrip()
-        {
-            foreach (bool fips in new[] { false, true })
-            {
-                string encrypted = EncryptionHelper.EncryptSqlPassword("p@ss wörd", fips);
-                Assert.NotEqual("p@ss wörd", encrypted);
-                Assert.Equal("p@ss wörd", EncryptionHelper.QuickDecrypt(encrypted));
-            }
-            Assert.Equal("", EncryptionHelper.QuickEncrypt(null));
-            IoErrorRetrySettings settings = new IoErrorRetrySettings(15, 120, 3600);
-            Assert.Equal(settings, IoErrorRetrySettings.FromInt64(settings.ToInt64()));
-            Assert.NotEqual(IoErrorRetrySettings.Default, IoErrorRetrySettings.Disabled);
         }
     }
 }

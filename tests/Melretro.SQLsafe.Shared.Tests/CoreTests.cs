@@ -241,6 +241,17 @@ namespace Melretro.SQLsafe.Shared.Tests
                 Assert.True(done.WaitOne(5000));
             }
             Assert.Contains(2, seen);
+
+            List<DateTime> runs = new List<DateTime>();
+            using (AutoResetEvent ran = new AutoResetEvent(false))
+            using (ReentrantWorker<string> spaced = new ReentrantWorker<string>("spaced", TimeSpan.FromMilliseconds(400), s => { runs.Add(DateTime.UtcNow); ran.Set(); }))
+            {
+                spaced.Start("a");
+                Assert.True(ran.WaitOne(5000));
+                spaced.Start("b");
+                Assert.True(ran.WaitOne(5000));
+            }
+            Assert.True(runs[1] - runs[0] >= TimeSpan.FromMilliseconds(350));
         }
     }
 

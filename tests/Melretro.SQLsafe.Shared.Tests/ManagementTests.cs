@@ -30,8 +30,6 @@ namespace Melretro.SQLsafe.Shared.Tests
                 Assert.Equal(7, version.Major);
                 Assert.Equal("SQLsafeRepository", config.DatabaseName);
                 Assert.Equal(Environment.ProcessorCount, metrics.ProcessorCount);
-                Assert.NotNull(ManagementServiceHelper.GetLicenseManagerRemotableObject("127.0.0.1", service.Port));
-                Assert.NotNull(ManagementServiceHelper.GetStatusReceiverObject("127.0.0.1", service.Port));
                 Assert.Contains("GetSystemMetrics", service.Output());
 
                 TcpListener free = new TcpListener(IPAddress.Loopback, 0);

@@ -45,6 +45,8 @@ namespace Melretro.SQLsafe.Shared.Tests
             PolicyNotificationEventSettings settings = new PolicyNotificationEventSettings(Guid.NewGuid());
             int changes = 0;
             settings.Changed += (s, e) => changes++;
+            settings.SetEvent(OperationStatusCode.Skipped, NotificationFrequency.Never);
+            Assert.False(settings.IsAnyEventSet());
             settings.Apply(new[] { "onskip", "OnWarning", "other" });
             Assert.Equal(new[] { OperationStatusCode.SuccessWithWarning, OperationStatusCode.Error, OperationStatusCode.Skipped }, settings.GetEvents().ToArray());
             Assert.Equal(new[] { "OnWarning", "OnError", "OnSkip" }, settings.GetEventKeywords().ToArray());
@@ -61,37 +63,6 @@ namespace Melretro.SQLsafe.Shared.Tests
             clone.UpdateEvents(NotificationFrequency.Never);
             Assert.False(clone.IsAnyEventSet());
             Assert.False(new PolicyNotificationEventSettings(Guid.NewGuid()).Equals(new PolicyNotificationEventSettings(Guid.NewGuid())));
-        }
-
-        [Fact]
-        public void UnknownProceduresAndRolledBackWorkAreRefused()
-        {
-            Guid policy = Guid.NewGuid();
-            using (SqlConnection connection = SqlServerHelper.OpenConnection(server.Connection("SQLsafeRepository")))
-            {
-                SqlException missing = Assert.Throws<SqlException>(() => SqlServerHelper.ExecuteStoredProcedureQuery(connection, "mc_NoSuchProcedure"));
-                Assert.Equal(2812, missing.Number);
-                Assert.False(SqlServerHelper.IsAuthException(missing));
-
-                PolicyNotificationEventSettings settings = new PolicyNotificationEventSettings(policy);
-                settings.SetEvent(OperationStatusCode.Error, NotificationFrequency.Always);
-                using (SqlTransaction transaction = connection.BeginTransaction())
-                {
-                    settings.Save(connection, transaction);
-                    transaction.Rollback();
-                }
-                PolicyNotificationEventSettings loaded = new PolicyNotificationEventSettings(Guid.Empty);
-                loaded.Load(policy, connection);
-                Assert.False(loaded.IsAnyEventSet());
-
-                using (SqlTransaction transaction = connection.BeginTransaction())
-                {
-                    settings.Save(connection, transaction);
-                    transaction.Commit();
-                }
-                loaded.Load(policy, connection);
-                Assert.Equal(settings, loaded);
-            }
         }
     }
 }

@@ -97,6 +97,7 @@ namespace Melretro.SQLsafe.Shared.Tests
             Assert.True(schedule.InOutagePeriod(new DateTime(2030, 3, 4, 18, 0, 0)));
             Assert.True(schedule.InOutagePeriod(new DateTime(2029, 3, 4, 12, 0, 0)));
             Assert.True(schedule.InOutagePeriod(new DateTime(2031, 3, 4, 12, 0, 0)));
+            Assert.False(schedule.InOutagePeriod(new DateTime(2030, 12, 31, 12, 0, 0)));
             DateTime local = new DateTime(2030, 3, 4, 12, 0, 0, DateTimeKind.Local);
             int hoursToNoon = 12 - local.ToUniversalTime().Hour;
             Assert.False(schedule.InOutagePeriod(local, hoursToNoon));

@@ -115,7 +115,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
                 m_statuses.Remove(code);
                 NotifyChange();
             }
-            else if (!m_statuses.ContainsKey(code) || m_statuses[code] != frequency)
+            else if (NotificationFrequency.Never != frequency && (!m_statuses.ContainsKey(code) || m_statuses[code] != frequency))
             {
                 m_statuses[code] = frequency;
                 NotifyChange();

@@ -183,8 +183,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             // This compares only the date component of the values - time is UTC adjusted so it cant be used.
             //
             DateTime startDateNoTime = startDate.Subtract(startDate.TimeOfDay);
-            // Both active dates are cut back to midnight, so the end date compares as the start of
-            // its last day rather than the 23:59:59 that ActiveEndDate stores.
+            // The end date is compared with the date of datetime, so its whole last day is active.
             DateTime endDateNoTime = endDate.Subtract(endDate.TimeOfDay);
 
             //
@@ -194,7 +193,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             {
                 return true;
             }
-            else if (endDateNoTime < datetime && this.HasEndDate)
+            else if (endDateNoTime < datetime.Date && this.HasEndDate)
             {
                 return true;
             }

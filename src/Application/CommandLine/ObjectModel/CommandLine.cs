@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
 {
@@ -149,7 +150,10 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
                 return string.Empty;
             if (value.Length > 0 && value.IndexOfAny(new char[] { ' ', '\t', '"', '&', '|', '<', '>', '^' }) < 0)
                 return value;
-            return "\"" + value.Replace("\"", "\\\"") + "\"";
+            // Backslashes right before a quote, or before the closing quote, are doubled, so they
+            // stay backslashes when the line is split by the Windows rules.
+            string escaped = Regex.Replace(value, @"(\\*)""", @"$1$1\""");
+            return "\"" + Regex.Replace(escaped, @"(\\+)$", "$1$1") + "\"";
         }
     }
 
