@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Melretro.SQLsafe.Shared.Application.CommandLine;
 using Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel;
-using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Tape.TSM;
 using Xunit;
