@@ -125,7 +125,7 @@ namespace Melretro.SQLsafe.Shared
                                 // The check for a newer request and the clearing of Value happen
                                 // under one lock, so a starter that sees a non-null thread knows
                                 // the worker will still notice its request.
-                                lock (mWorkerThread)
+                                lock (mWorkerThread.SyncRoot)
                                 {
                                     // Loop again only if a new Id appeared since the last run and
                                     // the worker is still meant to run. Otherwise clear the thread

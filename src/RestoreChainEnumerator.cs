@@ -75,7 +75,7 @@ namespace Melretro.SQLsafe.Shared
                         break;
 
                     case Shared.Service.Backup.BackupType.Differential:
-                        if (candidateDiff == -1)
+                        if (candidateDiff == -1 && (_pointInTime == null || _list[i].Timestamp < _pointInTime))
                         {
                             candidateDiff = i;
                         }
@@ -184,6 +184,12 @@ namespace Melretro.SQLsafe.Shared
                 priorToLsn = item.LastLsn;
 
                 yield return item;
+
+                // The first log taken at or after the requested time reaches it; later logs are not needed
+                if (_pointInTime != null && item.Timestamp >= _pointInTime)
+                {
+                    yield break;
+                }
             }
         }
 

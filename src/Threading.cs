@@ -50,7 +50,7 @@ namespace Melretro.SQLsafe.Shared
         /// <param name="state">The state passed to the action.</param>
         public void Start(TState state)
         {
-            lock (mWorkerThread)
+            lock (mWorkerThread.SyncRoot)
             {
                 mRequest.Data = state;
                 mRequest.Id++;

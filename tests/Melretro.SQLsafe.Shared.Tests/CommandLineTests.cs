@@ -154,6 +154,7 @@ namespace Melretro.SQLsafe.Shared.Tests
 
             BackupOperationConfig truncate = new BackupOperationConfig { DatabaseName = "db", BackupType = BackupType.Log, BackupLogTruncateOnly = true };
             Assert.True(((BackupOperationConfig)RoundTrip(new CliScriptGenerator().GetScript(truncate))).BackupLogTruncateOnly);
+            Assert.Null(RoundTrip("x Backup db").BackupFilename);
 
             BackupOperationConfig logShip = DiskBackup();
             logShip.IsLogShippingOperation = true;

@@ -85,6 +85,8 @@ namespace Melretro.SQLsafe.Shared.Tests
             List<Lsn> list = Chain();
             Assert.Equal(new[] { list[0], list[2], list[3], list[4] }, new RestoreChainEnumerator<Lsn>(list, false, null).ToArray());
             Assert.Empty(new RestoreChainEnumerator<Lsn>(list, false, new DateTime(2024, 1, 1, 0, 30, 0)));
+            Assert.Equal(new[] { list[0], list[1], list[3] }, new RestoreChainEnumerator<Lsn>(list, false, new DateTime(2024, 1, 1, 2, 30, 0)).ToArray());
+            Assert.Equal(new[] { list[0], list[2], list[3] }, new RestoreChainEnumerator<Lsn>(list, false, new DateTime(2024, 1, 1, 3, 30, 0)).ToArray());
         }
 
         [Fact]

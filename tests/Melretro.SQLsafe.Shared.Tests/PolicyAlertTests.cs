@@ -59,8 +59,11 @@ namespace Melretro.SQLsafe.Shared.Tests
             Assert.False(clone.IsAnyEventSet(NotificationFrequency.Always));
             settings.Apply(clone);
             Assert.Equal(clone, settings);
+            bool cleared = false;
+            clone.Changed += (s, e) => cleared = true;
             clone.UpdateEvents(NotificationFrequency.Never);
             Assert.False(clone.IsAnyEventSet());
+            Assert.True(cleared);
             Assert.False(new PolicyNotificationEventSettings(Guid.NewGuid()).Equals(new PolicyNotificationEventSettings(Guid.NewGuid())));
         }
     }

@@ -207,6 +207,10 @@ namespace Melretro.SQLsafe.Shared.Tests
             Assert.Equal(operation, clone);
             clone.Location.Paths.Add("/mirror3");
             Assert.NotEqual(operation, clone);
+            BackupPolicyOperation plain = new BackupPolicyOperation(BackupType.Full);
+            clone = plain.Clone();
+            clone.Location.Paths[1] = "/other";
+            Assert.False(plain.Location.Equals(clone.Location));
             Assert.Equal("Melretro SQLsafe DB backup job for all user databases", operation.GetJobStepName(DatabaseBackupMode.User));
             Assert.Equal("Melretro SQLsafe backup job step", operation.GetJobStepName(DatabaseBackupMode.Specific));
         }
@@ -279,6 +283,7 @@ namespace Melretro.SQLsafe.Shared.Tests
             PolicyJobInfo other = new PolicyJobInfo(server.Connection("msdb"), otherOwner) { JobName = job.JobName };
             Assert.Equal(PolicyJobExistenceType.ExistsOtherPolicy, other.Meta.CheckExistence());
             Assert.Equal("Exists, part of another policy", other.Meta.ExistenceTypeString);
+            Assert.Throws<SqlException>(() => other.Save());
 
             job.Meta.Description = "changed";
             job.Schedule.FrequencyInterval = 64;
@@ -302,9 +307,15 @@ namespace Melretro.SQLsafe.Shared.Tests
             Assert.Equal(owner.JobId, info.JobId);
             Assert.True(info.Matches(owner) && info.Clone().Matches(info));
             Assert.False(info.Matches(new SqlServerJobInfo("HOST", BackupType.Log) { JobId = Guid.NewGuid(), JobName = job.JobName }));
+            Assert.False(new SqlServerJobInfo("A", BackupType.Full).Matches(new SqlServerJobInfo("B", BackupType.Log)));
 
             job.Meta.Delete();
             Assert.Equal(PolicyJobExistenceType.NotExists, job.Meta.CheckExistence());
+            Assert.Throws<SqlException>(() => job.Update());
+            Assert.Throws<SqlException>(() => job.Delete());
+            PolicyJobInfo refused = new PolicyJobInfo(new SqlServerConnectionInfo(server.Server, "msdb", SecurityModel.User, "sa", ""), owner);
+            Assert.Throws<SqlException>(() => refused.Load());
+            Assert.Throws<SqlException>(() => refused.Meta.CheckExistence());
             Assert.Contains("rpc msdb.dbo.sp_add_jobschedule", server.Output());
         }
     }

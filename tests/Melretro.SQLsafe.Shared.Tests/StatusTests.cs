@@ -153,6 +153,7 @@ namespace Melretro.SQLsafe.Shared.Tests
                 Assert.Equal(1, Select(writer.Connection, "deleted_archives", "archive", "/b/old.safe").Rows.Count);
 
                 BackupHistoryStatus history = (BackupHistoryStatus)OperationStatusFactory.Create(OperationStatusType.BackupHistory, engine);
+                history.BackupStartDate = default(DateTime);
                 writer.Write(history, null);
                 Assert.Equal(0, Select(writer.Connection, "backupset_history", "backup_set_guid", engine.BackupSetGuid).Rows.Count);
                 history.BackupStartDate = new DateTime(2030, 1, 2);

@@ -1130,7 +1130,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             string executable = ScrapeExecutablePath(command) ?? String.Empty;
             // newPath is inserted as given. A path with spaces must already be quoted by the
             // caller.
-            string newCommand = newPath + command.Substring(executable.Length);
+            string newCommand = newPath + command.Substring(command.IndexOf(executable, StringComparison.Ordinal) + executable.Length);
 
             return newCommand;
         }

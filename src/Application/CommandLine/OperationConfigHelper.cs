@@ -95,10 +95,10 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             }
 
             // Get database backup file name[s]
-            if (actionArg.Values.Count > 0)
+            if (actionArg.Values.Count > 1)
             {
                 // When the action has several values, the last one is taken as the backup file
-                // name; with no values the name stays unset.
+                // name; with the database name alone, or no values, the name stays unset.
                 config.BackupFilename = actionArg.Values[actionArg.Values.Count - 1];
             }
             allArgs.ProcessFirst(CliOption.BackupLocation, arg => { config.StorageType = arg.Value.ToStorageDevice(); });
@@ -141,13 +141,11 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                                  arg => { config.SqlReadWriteFilegroups = arg.Value.ToBoolean(); });
             allArgs.ProcessFirst(CliOption.InstanceName, arg => { config.SqlServerInstanceName = arg.Value; });
             SetTsmOptions(config.StorageConfigOptions, allArgs);
-            // Always selects TSM as the provider, even when the file name is not the TSM marker;
-            // StorageType below still picks tape or disk.
-            config.StorageProvider = StorageDeviceProvider.TSM;
             // The backup file name doubles as a marker: when it matches the TSM option name, the
             // job goes to tape and the marker is cleared so it is never used as a real path.
             if (ArgumentHelper.AnyMatch(config.BackupFilename, CliOption.Tsm))
             {
+                config.StorageProvider = StorageDeviceProvider.TSM;
                 config.StorageType = StorageDevice.Tape;
                 config.BackupFilename = null;
                 // Disable CrossBlade

@@ -971,7 +971,15 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         tts = new ParameterizedThreadStart(
                             delegate(object obj)
                                 {
-                                    InstallXsp(d, (int)obj);
+                                    try
+                                    {
+                                        InstallXsp(d, (int)obj);
+                                    }
+                                    catch (Exception exThread)
+                                    {
+                                        lock (_messages) _messages.Add(exThread.Message);
+                                        Logger.Error(exThread.Message, exThread);
+                                    }
                                 });
                     //Queue the task and add it to our thread list for tracking
                     Thread thread = new Thread(tts);
@@ -1031,7 +1039,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                 if (!wmi.DirectoryExists(HostName, info.XspInstancePath))
                 {
                     errorMessage = string.Format("The installation of {0} appears to be damaged, the folder '{1}' does not exist.", info.ConnectionInfo.InstanceName, info.XspInstanceUncPathPrefix);
-                    _messages.Add(errorMessage);
+                    lock (_messages) _messages.Add(errorMessage);
                     Logger.Error(errorMessage);
                     return;
                 }
@@ -1091,7 +1099,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                     string message = string.Format(
                                             "Could not copy {0} to '{1}' because: {2}",
                                             DLL_FILENAME, info.XspInstanceUncPathPrefix, ex.Message);
-                    _messages.Add(message);
+                    lock (_messages) _messages.Add(message);
                     Logger.Error(message, ex);
                     return;
                 }
@@ -1132,7 +1140,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                             if (!OnSqlAuthRequest(info.ConnectionInfo))
                             {
                                 errorMessage = string.Format("Could not access {0}. {1}", info.ConnectionInfo.InstanceName, sqlEx.Message);
-                                _messages.Add(errorMessage);
+                                lock (_messages) _messages.Add(errorMessage);
                                 Logger.Error(errorMessage, sqlEx);
                                 return;
                             }
@@ -1148,7 +1156,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         }
 
                         errorMessage = string.Format("Could not access {0}. {1}", info.ConnectionInfo.InstanceName, sqlEx.Message);
-                        _messages.Add(errorMessage);
+                        lock (_messages) _messages.Add(errorMessage);
                         Logger.Error(errorMessage, sqlEx);
                         return;
                     }

@@ -40,9 +40,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             var state = new State();
             var tasks = new[] {
                 new InstallTask<State>(DetermineTargetPlatform),
-                new InstallTask<State>(DetermineInstalledLocation),
                 new InstallTask<State>(DetectInstalledComponents),
                 new InstallTask<State>(DetectInstalledProducts),
+                new InstallTask<State>(DetermineInstalledLocation),
                 new InstallTask<State>(DetectInstalledVersion),
                 new InstallTask<State>(VerifyTargetVersion),
                 new InstallTask<State>(DetectMsiVersion),
@@ -388,7 +388,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                 if (state.Installed_Version != null)
                 {
                     OnStatusChanged("Verifying SQLsafe Backup Agent Version");
-                    if (state.Installed_Version >= InstallerVersion)
+                    if (state.Installed_Version >= new Version(InstallerVersion.Major, InstallerVersion.Minor, InstallerVersion.Build))
                     {
                         throw new InstallerAbortedException("SQLsafe Backup Agent is up to date.", true);
                     }

@@ -452,7 +452,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
 			}
 			if (!paths.TrueForAll(delegate(string path)
 			{
-				return location.Paths.Contains(path);
+				return paths.FindAll(delegate(string p) { return p == path; }).Count == location.Paths.FindAll(delegate(string p) { return p == path; }).Count;
 			}))
 			{
 				return false;

@@ -63,10 +63,10 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
         /// </summary>
         public void UpdateEvents(NotificationFrequency frequency)
         {
-            // Clearing raises no Changed event, unlike the other branch.
             if (NotificationFrequency.Never == frequency && 0 < m_statuses.Count)
             {
                 m_statuses.Clear();
+                NotifyChange();
             }
             else
             {

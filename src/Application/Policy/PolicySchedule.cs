@@ -448,9 +448,8 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
 
 		public override int GetHashCode()
         {
-            // Equals compares values, but the hash code still comes from object identity, so equal
-            // schedules can hash differently in dictionaries and sets.
-            return base.GetHashCode();
+            // Built from values that Equals compares, so equal schedules hash alike.
+            return activeStartDate.GetHashCode() ^ activeEndDate.GetHashCode() ^ hasEndDate.GetHashCode();
         }
 
 		public override String ToString()
@@ -724,8 +723,8 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
         #region Public methods
 
 		/// <summary>
-		/// Only a null ConnectionInfo throws. Any failure in opening the connection or in SaveData
-		/// is logged at debug level and swallowed, so the caller cannot tell success from failure.
+		/// A null ConnectionInfo throws. Any failure in opening the connection or in SaveData is
+		/// logged at debug level and thrown on to the caller.
 		/// </summary>
 		public void Save()
         {
@@ -744,6 +743,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             catch (Exception error)
             {
                 Logger.Debug("PolicyJobInfo.Save: " + error.Message);
+                throw;
             }
         }
 
@@ -764,6 +764,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             catch (Exception error)
             {
                 Logger.Debug("PolicyJobInfo.Update: " + error.Message);
+                throw;
             }
         }
 
@@ -784,6 +785,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             catch (Exception error)
             {
                 Logger.Debug("PolicyJobInfo.Load: " + error.Message);
+                throw;
             }
         }
 
@@ -804,6 +806,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             catch (Exception error)
             {
                 Logger.Debug("PolicyJobInfo.Delete: " + error.Message);
+                throw;
             }
         }
 
@@ -948,7 +951,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             if (param == Guid.Empty && direction == ParameterDirection.Input)
                 return null;
 
-            return AddParam(param, paramName, DbType.Boolean, direction);
+            return AddParam(param, paramName, DbType.Guid, direction);
         }
 
         /// <summary>
@@ -1222,8 +1225,8 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
                 throw new ApplicationException("PolicyJobInfo.CheckExistence(): connectionInfo cannot be null.");
             }
 
-            // When the check fails, the error is logged and the result is Exists. ExistenceType is
-            // left unchanged in that case.
+            // When the check fails, the error is logged and thrown on. ExistenceType is left
+            // unchanged in that case.
             try
             {
                 using (SqlConnection connection = SqlServerHelper.OpenConnection(ConnectionInfo))
@@ -1235,7 +1238,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             catch (Exception error)
             {
                 Logger.Debug("PolicyJobInfo.CheckExistence: " + error.Message);
-                return PolicyJobExistenceType.Exists;
+                throw;
             }
         }
 

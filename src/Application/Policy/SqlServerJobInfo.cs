@@ -112,11 +112,10 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
         /// </remarks>
         public bool Matches(SqlServerJobInfo other)
         {
-            // Matching IDs are enough, so two jobs both still at Guid.Empty always match.
-            // Otherwise instance and job name compare case-insensitively and the backup type must
-            // be equal.
+            // Matching IDs are enough, unless both are still Guid.Empty. Otherwise instance and
+            // job name compare case-insensitively and the backup type must be equal.
             return other != null
-                   && (other.jobGuid == jobGuid ||
+                   && ((other.jobGuid == jobGuid && jobGuid != Guid.Empty) ||
                        (other.instanceName.Equals(instanceName, StringComparison.CurrentCultureIgnoreCase) &&
                         other.backupType.Equals(backupType) &&
                         other.jobName.Equals(jobName, StringComparison.CurrentCultureIgnoreCase)

@@ -285,7 +285,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management
             catch (Exception ex)
             {
                 Debug.Fail("Unexpected error in SmtpClient.CreateClient()!", ex.ToString());
-                return null;
+                throw;
             }
         }
     }

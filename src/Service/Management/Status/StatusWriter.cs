@@ -389,7 +389,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
             // earlier than that, so a status whose times were never filled in is logged at debug
             // level and skipped. Values at or below that limit could not be sent as datetime
             // parameters in any case.
-            if( status.BackupStartDate > SqlDateTime.MinValue && status.BackupFinishDate > SqlDateTime.MinValue )
+            if( status.BackupStartDate > SqlDateTime.MinValue.Value && status.BackupFinishDate > SqlDateTime.MinValue.Value )
             {
                 SqlServerHelper.ExecuteNonQueryStoredProc( connection,
                                                            transaction,
