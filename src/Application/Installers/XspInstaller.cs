@@ -359,13 +359,13 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         }
         #endregion
 
-        #region Private class 'DisposableObject'
+        #region Private class 'State'
 
         /// <summary>
         /// The state shared by the steps of one run. Each public method builds a fresh instance, so
         /// nothing carries over between runs.
         /// </summary>
-        private sealed class DisposableObject
+        private sealed class State
         {
             public readonly List<ServerInfo> Servers = new List<ServerInfo>();
             public string XspLocalPath;
@@ -472,11 +472,11 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            DisposableObject d = new DisposableObject();
+            State state = new State();
 
             // Order matters. EnumerateSqlServers fills the list, VerifySqlServers prunes it,
             // AnalyzeEnvironment needs the version and sets the paths, and InstallXsps uses both.
-            InstallTask<DisposableObject>[] tasks = new InstallTask<DisposableObject>[]
+            InstallTask<State>[] tasks = new InstallTask<State>[]
             {
                 EnsureAgentIsInstalled,
                 InitializeEnvironment,
@@ -487,7 +487,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             };
 
             Exception taskException;
-            if (!ExecuteTasks(d, tasks, out taskException))
+            if (!ExecuteTasks(state, tasks, out taskException))
             {
                 throw new InvalidOperationException(
                     string.Format("Could not install extended stored procedures to {0}.\n\n{1}",
@@ -504,12 +504,12 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            DisposableObject d = new DisposableObject();
-            d.Delete = true;
+            State state = new State();
+            state.Delete = true;
 
             // The agent check is left out, so removal still works when the backup agent is already
             // gone.
-            InstallTask<DisposableObject>[] tasks = new InstallTask<DisposableObject>[]
+            InstallTask<State>[] tasks = new InstallTask<State>[]
             {
                 InitializeEnvironment,
                 EnumerateSqlServers,
@@ -519,7 +519,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             };
 
             Exception taskException;
-            if (!ExecuteTasks(d, tasks, out taskException))
+            if (!ExecuteTasks(state, tasks, out taskException))
             {
                 throw new InvalidOperationException(
                     string.Format("Could not uninstall extended stored procedures on {0}.\n\n{1}",
@@ -534,13 +534,13 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            DisposableObject d = new DisposableObject();
-            d.Servers.Add(new ServerInfo(new SqlServerConnectionInfo(
+            State state = new State();
+            state.Servers.Add(new ServerInfo(new SqlServerConnectionInfo(
                 new SqlServerDatabaseToken(sqlServerName, "master"), this._sqlAuthToken)));
 
             // EnumerateSqlServers is left out, because the list already holds the one named
             // server.
-            InstallTask<DisposableObject>[] tasks = new InstallTask<DisposableObject>[]
+            InstallTask<State>[] tasks = new InstallTask<State>[]
             {
                 EnsureAgentIsInstalled,
                 InitializeEnvironment,
@@ -550,7 +550,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             };
 
             Exception taskException;
-            if (!ExecuteTasks(d, tasks, out taskException))
+            if (!ExecuteTasks(state, tasks, out taskException))
             {
                 throw new InvalidOperationException(
                     string.Format("Could not install extended stored procedures to {0}.\n\n{1}",
@@ -562,12 +562,12 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            DisposableObject d = new DisposableObject();
-            d.Delete = true;
-            d.Servers.Add(new ServerInfo(new SqlServerConnectionInfo(
+            State state = new State();
+            state.Delete = true;
+            state.Servers.Add(new ServerInfo(new SqlServerConnectionInfo(
                 new SqlServerDatabaseToken(sqlServerName, "master"), this._sqlAuthToken)));
 
-            InstallTask<DisposableObject>[] tasks = new InstallTask<DisposableObject>[]
+            InstallTask<State>[] tasks = new InstallTask<State>[]
             {
                 InitializeEnvironment,
                 VerifySqlServers,
@@ -576,7 +576,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             };
 
             Exception taskException;
-            if (!ExecuteTasks(d, tasks, out taskException))
+            if (!ExecuteTasks(state, tasks, out taskException))
             {
                 throw new InvalidOperationException(
                     string.Format("Could not uninstall extended stored procedures on {0}.\n\n{1}",
@@ -588,16 +588,16 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            DisposableObject d = new DisposableObject();
-            d.Servers.Add(new ServerInfo(new SqlServerConnectionInfo(
+            State state = new State();
+            state.Servers.Add(new ServerInfo(new SqlServerConnectionInfo(
                 new SqlServerDatabaseToken(sqlServerName, "master"), this._sqlAuthToken)));
 
             bool result = true;
-            InstallTask<DisposableObject>[] tasks =
-                new InstallTask<DisposableObject>[] { VerifySqlServers, };
+            InstallTask<State>[] tasks =
+                new InstallTask<State>[] { VerifySqlServers, };
 
             Exception taskException;
-            if (!ExecuteTasks(d, tasks, out taskException))
+            if (!ExecuteTasks(state, tasks, out taskException))
             {
                 throw new InvalidOperationException(
                     string.Format("Error connecting to {0}.\n\n{1}",
@@ -606,10 +606,10 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
             // VerifySqlServers removes a server it could not contact or that is a Desktop Edition,
             // so an empty list reads as not installed rather than as an error.
-            if (d.Servers.Count <= 0)
+            if (state.Servers.Count <= 0)
                 result = false;
             else
-                result = d.Servers[0].IsInstalled;
+                result = state.Servers[0].IsInstalled;
             return result;
         }
 
@@ -623,15 +623,15 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            DisposableObject d = new DisposableObject();
+            State state = new State();
             ServerInfo info = new ServerInfo(new SqlServerConnectionInfo(
                 new SqlServerDatabaseToken(sqlServerName, "master"), this._sqlAuthToken));
-            d.Servers.Add(info);
+            state.Servers.Add(info);
 
             bool result = false;
             // ReadInstalledVersions needs XspInstancePath from AnalyzeEnvironment, and
             // CheckUpgradability needs the version read during VerifySqlServers.
-            InstallTask<DisposableObject>[] tasks = new InstallTask<DisposableObject>[]
+            InstallTask<State>[] tasks = new InstallTask<State>[]
             {
                 InitializeEnvironment,
                 VerifySqlServers,
@@ -641,7 +641,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             };
 
             Exception taskException;
-            if (!ExecuteTasks(d, tasks, out taskException))
+            if (!ExecuteTasks(state, tasks, out taskException))
             {
                 throw new InvalidOperationException(
                     string.Format("Error connecting to {0}.\n\n{1}",
@@ -651,26 +651,26 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             // Gives 0.0 when no DLL version could be read, so callers never see null.
             installedVersion = info.XspInstanceVersion ?? new Version(0, 0);
 
-            if (d.Servers.Count <= 0)
+            if (state.Servers.Count <= 0)
                 result = false;
             else
-                result = d.Servers[0].IsUpgradable;
+                result = state.Servers[0].IsUpgradable;
             return result;
         }
         #endregion
 
         #region Private install methods
 
-        #region Part-1: Initialize, Enumerate, Verify, Analyze
+        #region Initialize, Enumerate, Verify, Analyze
 
-        private static bool InitializeEnvironment(DisposableObject d,
+        private static bool InitializeEnvironment(State state,
             out Exception ex)
         {
             try
             {
                 // Keeps a path set earlier. Otherwise the DLLs are taken from the application's
                 // base directory.
-                if (d.XspLocalPath == null)
+                if (state.XspLocalPath == null)
                 {
                     string localSource = AppDomain.CurrentDomain.BaseDirectory;
                     if (!Directory.Exists(localSource))
@@ -678,7 +678,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                             string.Format(
                                 "The local installation source, \"{0}\" does not exist.",
                                 localSource));
-                    d.XspLocalPath = localSource;
+                    state.XspLocalPath = localSource;
                 }
                 ex = null;
                 return true;
@@ -690,14 +690,14 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool EnumerateSqlServers(DisposableObject d,
+        private bool EnumerateSqlServers(State state,
             out Exception ex)
         {
             try
             {
                 // Runs only when the list is empty. The single-server overloads fill it first, so
                 // they skip enumeration.
-                if (d.Servers.Count == 0)
+                if (state.Servers.Count == 0)
                 {
                     OnStatusChanged("Enumerating SQL Server Instances");
 
@@ -762,7 +762,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                             ? HostName : string.Format("{0}\\{1}", HostName, instanceNames[n]);
 
                         //Add the XSP installation info
-                        d.Servers.Add(new ServerInfo(
+                        state.Servers.Add(new ServerInfo(
                             new SqlServerConnectionInfo(
                                 new SqlServerDatabaseToken(currInstanceName, "master"),
                                     this._sqlAuthToken)));
@@ -778,16 +778,16 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool VerifySqlServers(DisposableObject d,
+        private bool VerifySqlServers(State state,
             out Exception ex)
         {
             int n;
             try
             {
                 OnStatusChanged("Verifying SQL Server Instances");
-                for (n = 0; n < d.Servers.Count; n++)
+                for (n = 0; n < state.Servers.Count; n++)
                 {
-                    ServerInfo inf = d.Servers[n];
+                    ServerInfo inf = state.Servers[n];
                     string name = inf.ConnectionInfo.InstanceName;
 
                     string message = null;
@@ -856,7 +856,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         Logger.ErrorEvent(Logger.EventID.ERROR, message);
                         // The decrement keeps the index on the element that slid into the removed
                         // slot.
-                        d.Servers.RemoveAt(n--);
+                        state.Servers.RemoveAt(n--);
                     }
                 }
 
@@ -870,7 +870,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool AnalyzeEnvironment(DisposableObject d,
+        private bool AnalyzeEnvironment(State state,
             out Exception ex)
         {
             try
@@ -888,9 +888,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                 //Get the SQL server installation path and
                 //build the path used to copy the dll to.
                 //Assume that the server can be contacted.
-                for (int n = 0; n < d.Servers.Count; n++)
+                for (int n = 0; n < state.Servers.Count; n++)
                 {
-                    ServerInfo info = d.Servers[n];
+                    ServerInfo info = state.Servers[n];
 
                     //	For a named instance:
                     //		HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Microsoft SQL Server\InstanceName\Setup
@@ -923,7 +923,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         Logger.Warn(message);
                         // A server without a known location is dropped with a warning. The run
                         // still succeeds for the others.
-                        d.Servers.RemoveAt(n--);
+                        state.Servers.RemoveAt(n--);
                         continue;
                     }
 
@@ -946,13 +946,13 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         }
         #endregion
 
-        #region Part-2: Copying, Extended Proc Setup
+        #region Copying, Extended Proc Setup
 
         /// <summary>
-        /// One thread per server, each given its index into d.Servers. The list must not change
+        /// One thread per server, each given its index into state.Servers. The list must not change
         /// while they run.
         /// </summary>
-        private bool InstallXsps(DisposableObject d, out Exception ex)
+        private bool InstallXsps(State state, out Exception ex)
         {
             //Track the threads in this variable incase any are running when an exception
             //occurs, the threads will be terminated after the try/catch block.
@@ -960,12 +960,12 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             try
             {
                 OnStatusChanged(string.Format("{0} SQLsafe Agent Extended Stored Procedures",
-                                              (d.Delete ? "Uninstalling" : "Installing")), true);
+                                              (state.Delete ? "Uninstalling" : "Installing")), true);
 
                 //Thread entry point
                 ParameterizedThreadStart tts = null;
 
-                for (int n = 0; n < d.Servers.Count; n++)
+                for (int n = 0; n < state.Servers.Count; n++)
                 {
                     if (tts == null)
                         tts = new ParameterizedThreadStart(
@@ -973,7 +973,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                                 {
                                     try
                                     {
-                                        InstallXsp(d, (int)obj);
+                                        InstallXsp(state, (int)obj);
                                     }
                                     catch (Exception exThread)
                                     {
@@ -1026,9 +1026,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         /// Errors are recorded in Messages and the log rather than thrown. The thread entry point
         /// has no way to return them.
         /// </summary>
-        private void InstallXsp(DisposableObject d, int index)
+        private void InstallXsp(State state, int index)
         {
-            ServerInfo info = d.Servers[index];
+            ServerInfo info = state.Servers[index];
 
             using (SqlConnection connection = SqlServerHelper.OpenConnection(info.ConnectionInfo))
             {
@@ -1064,7 +1064,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                 // The local file depends on the SQL Server version and CPU, but the target always
                 // uses the common DLL_FILENAME.
                 string localDllName = GetXspDllFileName(info.Version);
-                string localDllPath = Path.Combine(d.XspLocalPath, localDllName);
+                string localDllPath = Path.Combine(state.XspLocalPath, localDllName);
                 string uncDllPath = Path.Combine(info.XspInstanceUncPathPrefix, DLL_FILENAME);
 
                 try
@@ -1076,7 +1076,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                     {
                         try
                         {
-                            if (d.Delete)
+                            if (state.Delete)
                             {
                                 File.Delete(uncDllPath);
                             }
@@ -1104,9 +1104,6 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                     return;
                 }
 
-                // This name must match the file name written by the copy above.
-                string filename = DLL_FILENAME;
-
                 while (true)
                 {
                     try
@@ -1123,11 +1120,11 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         }
 
                         //Add back the extended stored procedures
-                        if (!d.Delete)
+                        if (!state.Delete)
                         {
                             foreach (string entryPoint in XSP_ENTRY_POINTS)
                             {
-                                string cmd = string.Format(PROC_ADD_CMD, entryPoint, filename);
+                                string cmd = string.Format(PROC_ADD_CMD, entryPoint, DLL_FILENAME);
                                 SqlServerHelper.ExecuteNonQuery(connection, cmd);
                             }
                         }
@@ -1166,17 +1163,17 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
         #endregion
 
-        #region Part-3: Environment Analysis
+        #region Environment Analysis
 
-        private bool ReadInstalledVersions(DisposableObject d, out Exception ex)
+        private bool ReadInstalledVersions(State state, out Exception ex)
         {
             try
             {
                 OnStatusChanged("Analyzing Environment");
                 //Read the version of the XSP dll installed on each server.
-                for (int n = 0; n < d.Servers.Count; n++)
+                for (int n = 0; n < state.Servers.Count; n++)
                 {
-                    ServerInfo info = d.Servers[n];
+                    ServerInfo info = state.Servers[n];
                     // Servers without a resolved folder are skipped and keep a null version.
                     if (info.XspInstancePath != null)
                     {
@@ -1195,18 +1192,18 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool CheckUpgradability(DisposableObject d, out Exception ex)
+        private bool CheckUpgradability(State state, out Exception ex)
         {
             try
             {
                 OnStatusChanged("Checking Upgradability");
-                for (int n = 0; n < d.Servers.Count; n++)
+                for (int n = 0; n < state.Servers.Count; n++)
                 {
-                    ServerInfo info = d.Servers[n];
+                    ServerInfo info = state.Servers[n];
 
                     // Throws rather than skipping when the matching local DLL is absent. That ends
                     // the whole check for every server.
-                    string localXspFilePathname = Path.Combine(d.XspLocalPath, GetXspDllFileName(info.Version));
+                    string localXspFilePathname = Path.Combine(state.XspLocalPath, GetXspDllFileName(info.Version));
                     if (!File.Exists(localXspFilePathname))
                         throw new InvalidOperationException(
                             string.Format("Local XSP DLL ({0}) does not exist.",
@@ -1257,7 +1254,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         }
 
         private bool EnsureAgentIsInstalled(
-           DisposableObject context, out Exception exception)
+           State context, out Exception exception)
         {
             OnStatusChanged("Detecting SQLsafe Backup Agent");
 
