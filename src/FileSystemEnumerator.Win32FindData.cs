@@ -10,7 +10,7 @@ namespace Melretro.SQLsafe.Shared
             /// <summary>
             /// Gets whether the entry found is a file or a directory.
             /// </summary>
-            internal SearchType _getFileAttributes()
+            internal SearchType GetSearchType()
             {
                 return (dwFileAttributes & (uint)FileAttributes.Directory) != 0 ? SearchType.Directory : SearchType.File;
             }
@@ -18,11 +18,11 @@ namespace Melretro.SQLsafe.Shared
             /// <summary>
             /// Gets the entry found as a FileSystemItem.
             /// </summary>
-            internal FileSystemItem _getFileSystemItem(string baseDirectory)
+            internal FileSystemItem GetFileSystemItem(string baseDirectory)
             {
                 long fileTime = ((long)(uint)ftLastWriteTime.dwHighDateTime << 32) | (uint)ftLastWriteTime.dwLowDateTime;
                 return new FileSystemItem(Path.Combine(baseDirectory, cFileName), cFileName,
-                    _getFileAttributes() == SearchType.Directory, DateTime.FromFileTimeUtc(fileTime));
+                    GetSearchType() == SearchType.Directory, DateTime.FromFileTimeUtc(fileTime));
             }
         }
     }

@@ -141,7 +141,7 @@ namespace Melretro.SQLsafe.Shared
                     FileSystemEnumerator.FindClose(_handle);
                     _handle = INVALID_HANDLE_VALUE;
                 }
-            } while ((_handle != INVALID_HANDLE_VALUE) && (((_findData._getFileAttributes() & _searchType) != _findData._getFileAttributes()) || _findData.cFileName == "." || _findData.cFileName == ".."));
+            } while ((_handle != INVALID_HANDLE_VALUE) && (((_findData.GetSearchType() & _searchType) != _findData.GetSearchType()) || _findData.cFileName == "." || _findData.cFileName == ".."));
             // We're done once the handle has become invalid
 
             return _handle != INVALID_HANDLE_VALUE;
@@ -168,7 +168,7 @@ namespace Melretro.SQLsafe.Shared
 
         FileSystemItem IEnumerator<FileSystemItem>.Current
         {
-            get { return _handle == INVALID_HANDLE_VALUE ? null : _findData._getFileSystemItem(_baseDirectory); }
+            get { return _handle == INVALID_HANDLE_VALUE ? null : _findData.GetFileSystemItem(_baseDirectory); }
         }
 
 

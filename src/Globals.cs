@@ -71,9 +71,6 @@ namespace Melretro.SQLsafe.Shared
             Monitor.Enter(mWorkerThread.SyncRoot);
             try
             {
-                // Holds the delegate passed to the spawner.
-                ThreadStart start = null;
-
                 //Check to see if we're already running
                 if (mWorkerThread.Value != null)
                     return;
@@ -88,7 +85,7 @@ namespace Melretro.SQLsafe.Shared
                 {
                     //Create the thread
                     mWorkerThread.Value = ThreadSpawner.StartBackground(mName,
-                        start = delegate()
+                        delegate()
                         {
                             //Unblock our main thread so it can exit.
                             lock (waitLock)
@@ -392,7 +389,7 @@ namespace Melretro.SQLsafe.Shared
         /// Invoke RtlZeroMemory from Kernel32.dll to quickly zero memory.
         /// </summary>
         [System.Runtime.InteropServices.DllImport("Kernel32.dll", EntryPoint = "RtlZeroMemory")]
-        static extern void ZeroMemory(IntPtr NullObject, IntPtr p1);
+        static extern void ZeroMemory(IntPtr destination, IntPtr length);
         #endregion
 
         #region Methods
@@ -574,7 +571,7 @@ namespace Melretro.SQLsafe.Shared
     }
     #endregion
 
-    #region BufferPool Class
+    #region ManagedBufferPool Class
 
     /// <summary>
     /// The ManagedBufferPool provides means to use special buffers from the default memory pool

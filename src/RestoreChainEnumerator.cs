@@ -120,8 +120,8 @@ namespace Melretro.SQLsafe.Shared
             // Seek out log backups
             int useBase = Math.Max(candidateFull, candidateDiff);
             decimal priorToLsn = _list[useBase].LastLsn;
-            int index1 = -1;
-            int index2 = -1;
+            int lastLogIndex = -1;
+            int previousLogIndex = -1;
             for (int i = useBase + 1; i < _list.Count; i++)
             {
                 T item = _list[i];
@@ -131,8 +131,8 @@ namespace Melretro.SQLsafe.Shared
                 }
 
                 // Prepare for next iteration of loop
-                index2 = index1;
-                index1 = i;
+                previousLogIndex = lastLogIndex;
+                lastLogIndex = i;
 
 
                 // Throw an exception if the first log backup is too recent
@@ -140,7 +140,7 @@ namespace Melretro.SQLsafe.Shared
                 {
                     throw new BrokenRestoreChainException(String.Format(
                         "The log backup set in {2} is too recent to apply to the database.  A one or more log backups that occured between {0:g} and {1:g} must be restored first.",
-                        _list[Math.Max(index2, useBase)].Timestamp,
+                        _list[Math.Max(previousLogIndex, useBase)].Timestamp,
                         item.Timestamp,
                         Path.GetFileName(item.Filename)));
                 }

@@ -1,11 +1,3 @@
-using System.Management;
-using System.Windows.Forms;
-using System.Security.Cryptography;
-using log4net;
-
-using System.ServiceProcess;
-
-
 namespace Melretro.SQLsafe.Shared.Tape.TSM
 {
     /// <summary>

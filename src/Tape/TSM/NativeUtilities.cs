@@ -29,20 +29,20 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         #endregion
 
         #region Private Properties
-        private static bool m_blgetApiVersionObtained()
+        private static bool IsApiVersionObtained()
         {
             return ApiVersionObtained;
         }
-        private static void m_blsetApiVersionObtained(bool value)
+        private static void SetApiVersionObtained(bool value)
         {
             lock (Locker)
                 ApiVersionObtained = value;
         }
-        private static bool m_blgetOptionsFileLoaded()
+        private static bool IsOptionsFileLoaded()
         {
             return m_blOptionsFileLoaded;
         }
-        private static void m_blsetOptionsFileLoaded(bool value)
+        private static void SetOptionsFileLoaded(bool value)
         {
             lock (Locker)
                 m_blOptionsFileLoaded = value;
@@ -57,7 +57,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         {
             lock (Locker)
             {
-                if (m_blgetApiVersionObtained() && m_blgetOptionsFileLoaded())
+                if (IsApiVersionObtained() && IsOptionsFileLoaded())
                     return true;
                 return false;
             }
@@ -120,7 +120,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             ApiVersion = version;
             // Unicode is forced on in the stored version no matter what the library reported.
             ApiVersion.unicode = 1;
-            m_blsetApiVersionObtained(true);
+            SetApiVersionObtained(true);
         }
 
         /// <summary>
@@ -133,10 +133,10 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             // process.
             lock (ApiInitializationSync)
             {
-                if (m_blgetOptionsFileLoaded() == false)
+                if (IsOptionsFileLoaded() == false)
                 {
                     TsmEnvInit envInit = new TsmEnvInit();
-                    envInit.release = 4;
+                    envInit.release = TsmApiNativeMethods.STRUCT_VERSION_ENV_SETUP;
                     string tsmInitFilename = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "dsm_env.opt");
                     // The file is opened only to make sure it exists, even if empty, before its
                     // path is handed to the library. It is then closed right away.
@@ -146,7 +146,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                     // The flag is set only after SetUp returns, so a failing setup is attempted
                     // again on the next call.
                     NativeHelper.SetUp(1, envInit);
-                    m_blsetOptionsFileLoaded(true);
+                    SetOptionsFileLoaded(true);
                 }
             }
         }
@@ -202,7 +202,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             GCHandle apiVersionHandle = GCHandle.Alloc(version, GCHandleType.Pinned);
             try
             {
-                initArgs.version = 4;
+                initArgs.version = TsmApiNativeMethods.STRUCT_VERSION_INIT_IN;
                 initArgs.versionPtr = apiVersionHandle.AddrOfPinnedObject();
                 initArgs.applicationType = "SQLsafe";
                 initArgs.useUnicode = RegistrySettings.BackupService.TsmUseUnicode;
@@ -255,7 +255,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             }
 
             // Log the session and return its handle to the caller.
-            info.stVersion = 3;
+            info.stVersion = TsmApiNativeMethods.STRUCT_VERSION_SESSION_INFO;
             NativeHelper.QuerySessInfo(sessionHandle, ref info);
             Logger.DebugFormat("Opened TSM session #{0} on TSM Server \"{8}\" Version {1}, Release {2}, Level {3}.{4} on {5}:{6} ({7}) as node \"{9}\" with TSM Client Version {10}, Release {11}, Level {12}.{13}.", sessionHandle, info.serverVersion, info.serverRelease, info.serverLevel, info.serverSubLevel, info.serverHostName, info.serverTcpPort, info.commMethod, info.serverNameRaw, info.clientNode, version.level, version.subLevel, version.appLevel, version.platform);
             // The handle carries the session info so that EndSession can log it without another

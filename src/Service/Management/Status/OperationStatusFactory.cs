@@ -118,13 +118,9 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
                         BackupSetGuid = engineConfig.BackupSetGuid
                     };
                 case OperationStatusType.InstanceDatabaseList:
-                    {
-                        var newStatusObject = new InstanceDatabaseListStatus(
-                            Environment.MachineName,
-                            SystemMetrics.Current.GetUtcOffset());
-
-                        return newStatusObject;
-                    }
+                    return new InstanceDatabaseListStatus(
+                        Environment.MachineName,
+                        SystemMetrics.Current.GetUtcOffset());
                 case OperationStatusType.SimpleProgress:
                     return new SimpleProgressOperationStatus(engineConfig.OperationGuid);
                 case OperationStatusType.CancelIncomplete:
